@@ -1,0 +1,10 @@
+namespace Pelvenia.Security
+{
+    public enum AuthenticatorType
+    {
+        Ldap,
+        Basic,
+        Internal,
+        None
+    }
+}

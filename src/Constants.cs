@@ -1,0 +1,7 @@
+namespace Pelvenia.Security
+{
+    public class Constants
+    {
+        public const string AdministratorRole = "Administrator";
+    }
+}

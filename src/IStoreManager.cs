@@ -1,0 +1,8 @@
+namespace Pelvenia.Security
+{
+    public interface IStoreManager
+    {
+        void Load();
+        void Save();
+    }
+}
