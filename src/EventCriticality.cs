@@ -1,0 +1,8 @@
+namespace Pelvenia.Common
+{
+    public enum EventCriticality
+    {
+        Error,
+        Information
+    }
+}
