@@ -207,6 +207,7 @@ namespace Pelvenia.Security
         public static void DeleteUser(string username)
         {
             UsersManager.DeleteUser(username);
+            StoreManager.Save();
         }
     }
 }
