@@ -25,7 +25,7 @@ namespace Pelvenia.Security
 
             var authInfo = PelveniaSecurity.VerifyCredentials(username, password);
 
-            if(authInfo != null)
+            if(authInfo != null && string.IsNullOrEmpty(authInfo.FailedLoginMessage))
             {
                 var pelveniaPrincipal = new PelveniaPrincipal(new GenericIdentity(username, "Basic"), string.Empty);
                 Thread.CurrentPrincipal = pelveniaPrincipal;
