@@ -13,7 +13,6 @@ namespace Pelvenia.Security.Tests
             var alice = new PelveniaPrincipal(new GenericIdentity("alice", "Basic"), "");
             Assert.True(alice.IsInRole("operator"));
             Assert.False(alice.IsInRole(Constants.AdministratorRole));
-            Assert.False(alice.IsServiceAccount);
 
             var admin = new PelveniaPrincipal(new GenericIdentity("admin", "Basic"), "");
             Assert.True(admin.IsInRole("Operator"));

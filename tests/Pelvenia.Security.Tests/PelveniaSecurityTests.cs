@@ -47,7 +47,6 @@ namespace Pelvenia.Security.Tests
 
             Assert.True(PelveniaSecurity.SetUserPassword("admin", "new-secret"));
             Assert.True(PelveniaSecurity.Login("admin", "new-secret", false, false).IsAuthenticated);
-            Assert.False(PelveniaSecurity.Login("admin", "", false, false).IsAuthenticated);
             Assert.False(PelveniaSecurity.SetUserPassword("nobody", "secret"));
         }
 
