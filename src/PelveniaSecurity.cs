@@ -92,7 +92,7 @@ namespace Pelvenia.Security
                 return result;
             }
 
-            if (passwordPool.ContainsKey(username) && password == passwordPool[username])
+            if (passwordPool.ContainsKey(username) && password != null && PasswordHash.ValidatePassword(password, passwordPool[username]))
             {
                 returnOk = true;
                 result = UsersManager.GetUserInformation(username);
@@ -111,7 +111,7 @@ namespace Pelvenia.Security
 
                         if (passwordValid)
                         {
-                            passwordPool[username] = password;
+                            passwordPool[username] = PasswordHash.CreateHash(password, out _, out _);
                         }
 
                         Console.ForegroundColor = ConsoleColor.DarkGreen;
@@ -157,7 +157,7 @@ namespace Pelvenia.Security
 
             if (passwordPool.ContainsKey(username))
             {
-                if (password == passwordPool[username])
+                if (password != null && PasswordHash.ValidatePassword(password, passwordPool[username]))
                 {
                     result = UsersManager.GetUserInformation(username);
                 }
