@@ -208,6 +208,7 @@ namespace Pelvenia.Security
         {
             UsersManager.DeleteUser(username);
             StoreManager.Save();
+            passwordPool.Clear();
         }
     }
 }

@@ -118,11 +118,16 @@ namespace Pelvenia.Security.Tests
         public void DeleteUserRemovesTheUserFromTheStore()
         {
             var path = TestStore.Configure();
+            PelveniaSecurity.Login("alice", "alice-pw", false, false);
 
             PelveniaSecurity.DeleteUser("alice");
 
             Assert.DoesNotContain(PelveniaSecurity.GetUsers(), u => u.Username == "alice");
             Assert.Null(Reload(path).GetUserInformation("alice"));
+
+            // re-added, alice has no password: the one she logged in with before is refused
+            PelveniaSecurity.UpdateUser(new UserInformation { Username = "alice", Roles = new List<UserRole>() });
+            Assert.False(PelveniaSecurity.Login("alice", "alice-pw", false, false).IsAuthenticated);
         }
 
         [Fact]
