@@ -94,8 +94,12 @@ namespace Pelvenia.Security
 
             if (passwordPool.ContainsKey(username) && password != null && PasswordHash.ValidatePassword(password, passwordPool[username]))
             {
-                returnOk = true;
-                result = UsersManager.GetUserInformation(username);
+                UserInformation pooledUser = UsersManager.GetUserInformation(username);
+                if (pooledUser != null)
+                {
+                    returnOk = true;
+                    result = pooledUser;
+                }
             }
 
             if (!returnOk)

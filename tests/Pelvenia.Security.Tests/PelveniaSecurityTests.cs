@@ -128,6 +128,15 @@ namespace Pelvenia.Security.Tests
             // re-added, alice has no password: the one she logged in with before is refused
             PelveniaSecurity.UpdateUser(new UserInformation { Username = "alice", Roles = new List<UserRole>() });
             Assert.False(PelveniaSecurity.Login("alice", "alice-pw", false, false).IsAuthenticated);
+
+            // alice logs in, then security is configured again on the store without her: her login is refused
+            path = TestStore.Configure();
+            PelveniaSecurity.Login("alice", "alice-pw", false, false);
+            var manager = Reload(path);
+            manager.DeleteUser("alice");
+            manager.Save();
+            PelveniaSecurity.ConfigureSecurity(path);
+            Assert.False(PelveniaSecurity.Login("alice", "alice-pw", false, false).IsAuthenticated);
         }
 
         [Fact]
