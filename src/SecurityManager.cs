@@ -73,7 +73,7 @@ namespace Pelvenia.Security
             {
                 foreach (KeyValuePair<string, UserInformation> pair in _users)
                 {
-                    if (pair.Value.PermToken.ToLower() == authToken.ToLower())
+                    if (pair.Value.PermToken != null && pair.Value.PermToken.ToLower() == authToken.ToLower())
                     {
                         return pair.Value;
                     }

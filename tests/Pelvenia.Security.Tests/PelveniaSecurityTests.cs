@@ -110,6 +110,10 @@ namespace Pelvenia.Security.Tests
             Assert.Equal("alice", PelveniaSecurity.VerifyToken(session.SessionToken).Username);
             Assert.Null(PelveniaSecurity.VerifyToken("unknown"));
 
+            // an update that gives no permanent token leaves the other users' tokens working
+            PelveniaSecurity.UpdateUser(new UserInformation { Username = "admin", Roles = new List<UserRole>() });
+            Assert.Equal("alice", PelveniaSecurity.VerifyToken("alice-token").Username);
+
             session.SessionTokens.Last().Expires = DateTime.Now.AddMinutes(-1);
             Assert.Null(PelveniaSecurity.VerifyToken(session.SessionToken));
         }
