@@ -15,7 +15,7 @@ namespace Pelvenia.Security
 
         bool IAuthorizationPolicy.Evaluate(EvaluationContext evaluationContext, ref object state)
         {
-            if(ConfigurationManager.AppSettings["BypassSecurity"].ToLower() == "true")
+            if((ConfigurationManager.AppSettings["BypassSecurity"] ?? string.Empty).ToLower() == "true")
             {
                 var identities = new List<IIdentity> { WindowsIdentity.GetCurrent() };
                 evaluationContext.Properties["Identities"] = identities;

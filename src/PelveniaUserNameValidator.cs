@@ -12,7 +12,7 @@ namespace Pelvenia.Security
     {
         public override void Validate(string username, string password)
         {
-            if(ConfigurationManager.AppSettings["BypassSecurity"].ToLower() == "true")
+            if((ConfigurationManager.AppSettings["BypassSecurity"] ?? string.Empty).ToLower() == "true")
             {
                 Thread.CurrentPrincipal = new PelveniaPrincipal(WindowsIdentity.GetCurrent(), string.Empty);
                 return;
