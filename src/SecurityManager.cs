@@ -344,7 +344,10 @@ namespace Pelvenia.Security
 
         public void Save()
         {
-            SaveToStore();
+            lock (_syncLock)
+            {
+                SaveToStore();
+            }
         }
 
         #endregion
