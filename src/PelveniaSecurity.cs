@@ -84,7 +84,6 @@ namespace Pelvenia.Security
         public static UserInformation Login(string username, string password, bool needToken, bool isLocal)
         {
             var result = new UserInformation();
-            DateTime now = DateTime.Now;
             bool returnOk = false;
 
             if (username == null)
@@ -157,7 +156,6 @@ namespace Pelvenia.Security
         public static UserInformation VerifyCredentials(string username, string password)
         {
             var result = new UserInformation();
-            DateTime now = DateTime.Now;
 
             if (passwordPool.ContainsKey(username))
             {
@@ -185,10 +183,7 @@ namespace Pelvenia.Security
 
         public static UserInformation VerifyToken(string authToken)
         {
-            var result = new UserInformation();
-            DateTime now = DateTime.Now;
-            result = UsersManager.GetUserInformationByToken(authToken);
-            return result;
+            return UsersManager.GetUserInformationByToken(authToken);
         }
 
         public static bool SetUserPassword(string username, string password)
