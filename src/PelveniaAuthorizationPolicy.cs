@@ -37,8 +37,7 @@ namespace Pelvenia.Security
             }
             catch(Exception ex)
             {
-                var sex = new System.Security.SecurityException("Unable to login: " + ex);
-                throw sex;
+                throw new System.Security.SecurityException("Unable to login: " + ex);
             }
         }
 
