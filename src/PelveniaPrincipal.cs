@@ -120,7 +120,7 @@ namespace Pelvenia.Security
                 return true;
             }
 
-            var inRole = _roles.Any(r => string.Equals(r.Name, "Administrator", StringComparison.CurrentCultureIgnoreCase)
+            var inRole = _roles.Any(r => string.Equals(r.Name, Constants.AdministratorRole, StringComparison.CurrentCultureIgnoreCase)
                                         || string.Equals(r.Name, role, StringComparison.CurrentCultureIgnoreCase));
 
             return inRole;
