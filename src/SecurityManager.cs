@@ -193,7 +193,7 @@ namespace Pelvenia.Security
             return defaultValue ?? DateTimeOffset.MinValue;
         }
 
-        static string GetValueOfDefault(XElement element, string value, string defaultValue = null)
+        static string GetValueOrDefault(XElement element, string value, string defaultValue = null)
         {
             XElement xe = element.Element(value);
 
@@ -299,17 +299,17 @@ namespace Pelvenia.Security
                     IEnumerable<XElement> roleElements = user.Descendants("Role");
 
                     bool readOnly = false;
-                    bool.TryParse(GetValueOfDefault(user, "ReadOnly", null), out readOnly);
+                    bool.TryParse(GetValueOrDefault(user, "ReadOnly", null), out readOnly);
 
                     var theUser = new UserInformation
                                       {
                                           Username = login.Value,
-                                          PasswordHash = GetValueOfDefault(user, "PasswordHash"),
-                                          PasswordSalt = GetValueOfDefault(user, "PasswordSalt"),
-                                          Email = GetValueOfDefault(user,"Email"),
-                                          Icon = GetValueOfDefault(user, "Icon"),
+                                          PasswordHash = GetValueOrDefault(user, "PasswordHash"),
+                                          PasswordSalt = GetValueOrDefault(user, "PasswordSalt"),
+                                          Email = GetValueOrDefault(user,"Email"),
+                                          Icon = GetValueOrDefault(user, "Icon"),
                                           ReadOnly = readOnly,
-                                          PermToken = GetValueOfDefault(user, "PermToken"),
+                                          PermToken = GetValueOrDefault(user, "PermToken"),
                                           CreationDate = GetDateTimeOffsetOrDefault(user, "CreationDate"),
                                           LastConnection = GetDateTimeOffsetOrDefault(user, "LastConnection"),
                                           Roles = new List<UserRole>()
@@ -317,8 +317,7 @@ namespace Pelvenia.Security
 
                     foreach (string role in roleElements.Select(r => r.Value))
                     {
-                        string role1 = role;
-                        UserRole theRole = roles.FirstOrDefault(r => r.Name.ToLower().Equals(role1.ToLower(), StringComparison.InvariantCultureIgnoreCase)) ?? new UserRole
+                        UserRole theRole = roles.FirstOrDefault(r => r.Name.ToLower().Equals(role.ToLower(), StringComparison.InvariantCultureIgnoreCase)) ?? new UserRole
                                                                          {
                                                                              Name = role,
                                                                              Description = role
