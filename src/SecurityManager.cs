@@ -203,12 +203,12 @@ namespace Pelvenia.Security
 
         void SaveToStore()
         {
-            var blank = new XComment("*********************************************************");
-            var blank2 = new XComment("");
+            var separator = new XComment("*********************************************************");
+            var emptyComment = new XComment("");
 
             var xmlRoot = new XElement("Security");
 
-            xmlRoot.Add(blank,new XComment("  ROLES DEFINITIONS"),blank,blank2);
+            xmlRoot.Add(separator,new XComment("  ROLES DEFINITIONS"),separator,emptyComment);
 
             var roles = new XElement("Roles");
             foreach (UserRole role in _roles.Values)
@@ -220,9 +220,9 @@ namespace Pelvenia.Security
             }
             xmlRoot.Add(roles);
 
-            xmlRoot.Add(blank, new XComment("  USERS DEFINITIONS"), blank, blank2);
+            xmlRoot.Add(separator, new XComment("  USERS DEFINITIONS"), separator, emptyComment);
 
-            roles = new XElement("Users");
+            var users = new XElement("Users");
             foreach (UserInformation user in _users.Values)
             {
                 var u =
@@ -248,10 +248,10 @@ namespace Pelvenia.Security
                 }
                 u.Add(roleElmts);
 
-                roles.Add(u);
+                users.Add(u);
             }
 
-            xmlRoot.Add(roles);
+            xmlRoot.Add(users);
 
             xmlRoot.Save(_storeFile);
         }
